@@ -59,7 +59,7 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
                 if (FileUpload1.PostedFile.ContentLength <= 1024 * 10000)
                 {
 
-                    string url_path = Server.MapPath("~/imageUpload/images/menuIcon/");
+                    string url_path = Server.MapPath("~/Base/imageUpload/images/menuIcon/");
 
                     string menuID = Request["menuID"] == null ? "" : Request["menuID"].ToString();
                     string file_name = url_path + menuID + FileUpload1.FileName;

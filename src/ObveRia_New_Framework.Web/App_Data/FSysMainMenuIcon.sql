@@ -1,0 +1,1 @@
+create table FSysMainMenuIcon (iMenuID int, sFileName nvarchar(200), sFilePath nvarchar(500))
