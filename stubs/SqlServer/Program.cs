@@ -1,5 +1,5 @@
 // Stand-in for SQL Server: a TDS 7.4 listener on 127.0.0.1 that keeps its tables in memory and runs only the
-// statement forms that Base/SysConfig/menuIcon.aspx sends. Arguments: schema file, port.
+// statement forms that Base/SysConfig/menuIcon.aspx sends, one packet each. Arguments: schema file, port.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -21,16 +21,10 @@ void Serve(NetworkStream stream)
     {
         while (true)
         {
-            var data = new MemoryStream();
             var header = new byte[8];
-            do
-            {
-                stream.ReadExactly(header);
-                var body = new byte[header[2] * 256 + header[3] - 8];
-                stream.ReadExactly(body);
-                data.Write(body);
-            }
-            while ((header[1] & 1) == 0);
+            stream.ReadExactly(header);
+            var body = new byte[header[2] * 256 + header[3] - 8];
+            stream.ReadExactly(body);
             var reply = new MemoryStream();
             if (header[0] == 0x12)
             {
@@ -44,7 +38,7 @@ void Serve(NetworkStream stream)
             }
             else
             {
-                Run(data.ToArray(), reply);
+                Run(body, reply);
             }
             stream.Write([4, 1, (byte)((reply.Length + 8) >> 8), (byte)(reply.Length + 8), 0, 0, 1, 0, .. reply.ToArray()]);
         }
@@ -124,8 +118,8 @@ List<string[]> Find(string table, string column, string value)
     }
     if ((m = Regex.Match(sql, @"^insert into (\w+) \((.+)\) values \((.+)\)$")).Success)
     {
-        var names = m.Groups[2].Value.Replace(" ", "").Split(',');
-        var values = m.Groups[3].Value.Replace(" ", "").Split(',');
+        var names = m.Groups[2].Value.Split(',');
+        var values = m.Groups[3].Value.Split(',');
         var (columns, rows) = tables[m.Groups[1].Value];
         rows.Add(columns.Select(c => parameters[values[Array.IndexOf(names, c)]]).ToArray());
         return (null, [rows[^1]]);
