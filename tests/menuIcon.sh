@@ -29,6 +29,7 @@ check "view shows the stored icon" "$(curl -s "$page?menuID=$id")" "menuIcon/${i
 upload $id b.png image/png 100 > /dev/null
 check "second upload replaces the row" "$(curl -s "$page?menuID=$id")" "menuIcon/${id}b.png\""
 check "text file is refused" "$(upload $id a.txt text/plain 100)" "文件格式不正确！"
+check "text file typed as an image is refused" "$(upload $id a.txt image/png 100)" "文件格式不正确！"
 check "too large a file is refused" "$(upload $id big.png image/png 10240001)" "文件大小不能超过1M"
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]

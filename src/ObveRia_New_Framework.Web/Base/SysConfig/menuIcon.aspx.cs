@@ -33,7 +33,7 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
                     {
                         myCommand.Connection.Open();
                         System.Data.DataTable tempDataTable = new DataTable();
-                        tempDataTable.Load(myCommand.ExecuteReader());
+                        tempDataTable.Load(myCommand.ExecuteReader(CommandBehavior.CloseConnection));
 
                         if (tempDataTable.Rows.Count > 0)
                         {
@@ -54,7 +54,7 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
         if (FileUpload1.HasFile)
         {
             string sContenType = FileUpload1.PostedFile.ContentType.ToLower();
-            if (sContenType.Contains("image") || sContenType.Contains("bmp"))
+            if ((sContenType.Contains("image") || sContenType.Contains("bmp")) && new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".ico" }.Contains(System.IO.Path.GetExtension(FileUpload1.FileName).ToLower()))
             {
                 if (FileUpload1.PostedFile.ContentLength <= 1024 * 10000)
                 {
@@ -62,7 +62,7 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
                     string url_path = Server.MapPath("~/Base/imageUpload/images/menuIcon/");
 
                     string menuID = Request["menuID"] == null ? "" : Request["menuID"].ToString();
-                    string file_name = url_path + menuID + FileUpload1.FileName;
+                    string file_name = url_path + System.IO.Path.GetFileName(menuID + FileUpload1.FileName);
                     try
                     {
                         FileUpload1.SaveAs(file_name);
@@ -80,10 +80,12 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
                             myCommand.Parameters.AddWithValue("@fileName", menuID + FileUpload1.FileName);
                             myCommand.Parameters.AddWithValue("@filePath", file_name);
 
-                            System.Data.SqlClient.SqlConnection myConnection = new System.Data.SqlClient.SqlConnection(connStr);
-                            myCommand.Connection = myConnection;
-                            myCommand.Connection.Open();
-                            myCommand.ExecuteNonQuery();
+                            using (System.Data.SqlClient.SqlConnection myConnection = new System.Data.SqlClient.SqlConnection(connStr))
+                            {
+                                myCommand.Connection = myConnection;
+                                myCommand.Connection.Open();
+                                myCommand.ExecuteNonQuery();
+                            }
                             Image1.ImageUrl = "/Base/imageUpload/images/menuIcon/" + menuID + FileUpload1.FileName;
                             ClientScript.RegisterStartupScript(this.GetType(), "", "<script>alert(\"上传成功！\")</script>");
                         }
