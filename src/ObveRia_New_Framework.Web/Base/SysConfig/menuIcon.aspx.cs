@@ -53,8 +53,8 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
     {
         if (FileUpload1.HasFile)
         {
-            string sContenType = FileUpload1.PostedFile.ContentType.ToLower();
-            if ((sContenType.Contains("image") || sContenType.Contains("bmp")) && new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".ico" }.Contains(System.IO.Path.GetExtension(FileUpload1.FileName).ToLower()))
+            string sContentType = FileUpload1.PostedFile.ContentType.ToLower();
+            if ((sContentType.Contains("image") || sContentType.Contains("bmp")) && new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".ico" }.Contains(System.IO.Path.GetExtension(FileUpload1.FileName).ToLower()))
             {
                 if (FileUpload1.PostedFile.ContentLength <= 1024 * 10000)
                 {
