@@ -20,7 +20,7 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
     {
         if (!IsPostBack)
         {
-            string menuID = Request["menuID"] == null ? "" : Request["menuID"].ToString();
+            string menuID = Request["menuID"] == null ? "" : Request["menuID"];
             if (menuID != "")
             {
                 string connStr = ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString;
@@ -61,7 +61,7 @@ public class Base_SysConfig_menuIcon : System.Web.UI.Page
 
                     string url_path = Server.MapPath("~/Base/imageUpload/images/menuIcon/");
 
-                    string menuID = Request["menuID"] == null ? "" : Request["menuID"].ToString();
+                    string menuID = Request["menuID"] == null ? "" : Request["menuID"];
                     string file_name = url_path + System.IO.Path.GetFileName(menuID + FileUpload1.FileName);
                     try
                     {
